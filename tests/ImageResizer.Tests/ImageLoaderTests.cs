@@ -1,0 +1,44 @@
+using System.Drawing;
+using System.IO;
+using ImageResizer.App;
+using ImageResizer.Core;
+using Xunit;
+using static ImageResizer.Tests.TestSupport;
+
+namespace ImageResizer.Tests
+{
+    public class ImageLoaderTests
+    {
+        [Fact]
+        public void FromFile_Jpeg_GivesTheJpegFormatAndItsQuality()
+        {
+            string path = Path.GetTempFileName();
+            try
+            {
+                using (var bitmap = SolidBitmap(16, 16, Color.Orange))
+                {
+                    File.WriteAllBytes(path, ImageEncoder.Encode(bitmap, OutputFormat.Jpeg, 70));
+                }
+
+                var loaded = ImageLoader.FromFile(path);
+
+                Assert.NotNull(loaded.Image);
+                Assert.Equal(OutputFormat.Jpeg, loaded.SourceFormat);
+                Assert.Equal(70, loaded.SourceJpegQuality);
+                loaded.Image.Dispose();
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
+        public void FromFile_MissingPath_GivesFileNotFound()
+        {
+            string path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName(), "missing.png");
+
+            Assert.Equal("FileNotFound", ImageLoader.FromFile(path).ErrorKey);
+        }
+    }
+}
