@@ -17,7 +17,6 @@ namespace ImageResizer.Tests
             using (var source = SolidBitmap(40, 30, Color.Red))
             {
                 RenderAfter(viewModel, () => viewModel.SetSource(source, null));
-                Assert.Equal(AppStatus.Ready, viewModel.Status);
 
                 var result = RenderAfter(viewModel, () => viewModel.TargetWidthText = "20");
 

@@ -6,6 +6,9 @@ using System.Threading;
 using System.Windows.Threading;
 using ImageResizer.App;
 
+// The timing of the pipeline tests is kept clear of other tests' renders.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ImageResizer.Tests
 {
     internal static class TestSupport
@@ -62,13 +65,14 @@ namespace ImageResizer.Tests
         }
 
         /// <summary>
-        /// Applies a change and waits for the render it leads to.
+        /// Applies a change and waits for the render it leads to. Ready is the last thing the view
+        /// model sets for a completed render.
         /// </summary>
         public static PreviewResult RenderAfter(MainViewModel viewModel, Action change)
         {
             var previous = viewModel.LatestResult;
             change();
-            Xunit.Assert.True(PumpUntil(() => viewModel.LatestResult != previous && !viewModel.IsBusy), "no preview arrived");
+            Xunit.Assert.True(PumpUntil(() => viewModel.LatestResult != previous && viewModel.Status == AppStatus.Ready), "no preview arrived");
             return viewModel.LatestResult;
         }
     }
