@@ -35,7 +35,9 @@ namespace ImageResizer.Tests
             var viewModel = NewViewModel();
             using (var source = SolidBitmap(400, 300, Color.Gray))
             {
-                viewModel.SetSource(source, null);
+                // Waiting for the first render keeps the source alive while it is drawn; no
+                // later render starts, since nothing pumps the debounce timer.
+                RenderAfter(viewModel, () => viewModel.SetSource(source, null));
 
                 viewModel.TargetWidthText = "333";
                 Assert.Equal("250", viewModel.TargetHeightText);
