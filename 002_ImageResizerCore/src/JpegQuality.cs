@@ -58,7 +58,8 @@ namespace ImageResizer.Core
                 scales.Add(((100.0 * value) - 50.0) / LuminanceBaseTable[ZigZagToNatural[i]]);
             }
 
-            if (scales.Count == 0) return null;
+            // A table clamped to 1 throughout is what quality 100 writes.
+            if (scales.Count == 0) return Array.TrueForAll(table, value => value == 1) ? 100 : (int?)null;
             scales.Sort();
             // The median resists outliers from individual clamped or rounded entries.
             var median = scales[scales.Count / 2];

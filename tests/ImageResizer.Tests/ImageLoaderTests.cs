@@ -9,22 +9,24 @@ namespace ImageResizer.Tests
 {
     public class ImageLoaderTests
     {
-        [Fact]
-        public void FromFile_Jpeg_GivesTheJpegFormatAndItsQuality()
+        [Theory]
+        [InlineData(70)]
+        [InlineData(100)]
+        public void FromFile_Jpeg_GivesTheJpegFormatAndItsQuality(int quality)
         {
             string path = Path.GetTempFileName();
             try
             {
                 using (var bitmap = SolidBitmap(16, 16, Color.Orange))
                 {
-                    File.WriteAllBytes(path, ImageEncoder.Encode(bitmap, OutputFormat.Jpeg, 70));
+                    File.WriteAllBytes(path, ImageEncoder.Encode(bitmap, OutputFormat.Jpeg, quality));
                 }
 
                 var loaded = ImageLoader.FromFile(path);
 
                 Assert.NotNull(loaded.Image);
                 Assert.Equal(OutputFormat.Jpeg, loaded.SourceFormat);
-                Assert.Equal(70, loaded.SourceJpegQuality);
+                Assert.Equal(quality, loaded.SourceJpegQuality);
                 loaded.Image.Dispose();
             }
             finally
