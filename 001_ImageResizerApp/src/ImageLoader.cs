@@ -210,6 +210,12 @@ namespace ImageResizer.App
                 // A GDI+ Bitmap built from a stream needs that stream for its whole lifetime, so
                 // it is copied before the stream is closed.
                 owned = new Bitmap(decoded);
+                // The copy keeps no metadata either, so the EXIF orientation that Normalize reads
+                // below is carried over to it.
+                if (Array.IndexOf(decoded.PropertyIdList, ExifOrientation.OrientationTagId) >= 0)
+                {
+                    owned.SetPropertyItem(decoded.GetPropertyItem(ExifOrientation.OrientationTagId));
+                }
             }
             catch (ExternalException)
             {

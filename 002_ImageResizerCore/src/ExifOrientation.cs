@@ -9,7 +9,7 @@ namespace ImageResizer.Core
     /// </summary>
     public static class ExifOrientation
     {
-        private const int OrientationTagId = 0x0112;
+        public const int OrientationTagId = 0x0112;
 
         public static Bitmap Normalize(Bitmap source)
         {
