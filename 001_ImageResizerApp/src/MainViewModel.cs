@@ -716,11 +716,11 @@ namespace ImageResizer.App
             int targetHeight;
             if (UsePercentUnits)
             {
-                // Percent sizes are clamped to at least 1 px. For example, 1 % of a 50 px side
-                // rounds to 1. Pixel input is passed through, and ResizeRequest's range check
-                // rejects it when it is out of range.
-                targetWidth = Math.Max(1, (int)Math.Round(parsedWidth / 100.0 * _sourceWidth));
-                targetHeight = Math.Max(1, (int)Math.Round(parsedHeight / 100.0 * _sourceHeight));
+                // Positive percent sizes are clamped to at least 1 px. For example, 1 % of a 50 px
+                // side rounds to 1. Zero or less, like pixel input, is passed through, and
+                // ResizeRequest's range check rejects it when it is out of range.
+                targetWidth = parsedWidth > 0 ? Math.Max(1, (int)Math.Round(parsedWidth / 100.0 * _sourceWidth)) : parsedWidth;
+                targetHeight = parsedHeight > 0 ? Math.Max(1, (int)Math.Round(parsedHeight / 100.0 * _sourceHeight)) : parsedHeight;
             }
             else
             {
