@@ -40,10 +40,10 @@ namespace ImageResizer.Core
 
             // Tables with any entry above 255 are treated as 16-bit, so saturated entries are
             // recognised at the right ceiling.
-            var precision8 = 255;
+            var precisionMaximum = 255;
             foreach (var value in table)
             {
-                if (value > 255) { precision8 = 65535; break; }
+                if (value > 255) { precisionMaximum = 65535; break; }
             }
 
             var scales = new List<double>(64);
@@ -52,7 +52,7 @@ namespace ImageResizer.Core
                 var value = table[i];
                 // Entries clamped at 1 or at the precision maximum carry no scale information and
                 // are skipped.
-                if (value <= 1 || value >= precision8) continue;
+                if (value <= 1 || value >= precisionMaximum) continue;
                 // Inverts value = (base*scale + 50) / 100; the table is stored in zigzag order,
                 // hence the index mapping.
                 scales.Add(((100.0 * value) - 50.0) / LuminanceBaseTable[ZigZagToNatural[i]]);
