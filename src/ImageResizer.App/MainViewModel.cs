@@ -643,12 +643,12 @@ namespace ImageResizer.App
             OnPropertyChanged("SourceSizeText");
             // A new source starts at its own size: 100 in percent units, or the native pixel
             // dimensions.
-            string initialText = UsePercentUnits ? OneHundredPercentText : _sourceWidth.ToString(CultureInfo.InvariantCulture);
+            string initialWidthText = UsePercentUnits ? OneHundredPercentText : _sourceWidth.ToString(CultureInfo.InvariantCulture);
             string initialHeightText = UsePercentUnits ? OneHundredPercentText : _sourceHeight.ToString(CultureInfo.InvariantCulture);
             _suppressReciprocalUpdate = true;
             try
             {
-                TargetWidthText = initialText;
+                TargetWidthText = initialWidthText;
                 TargetHeightText = initialHeightText;
             }
             finally
